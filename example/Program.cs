@@ -57,5 +57,8 @@ while ((line = Console.ReadLine()) != null)
 
 CharacterBody Player() => player ? player : throw new InvalidOperationException("no run: type 'run' first");
 
-ItemIndex Item(string name) =>
-    ItemCatalog.FindItemIndex(name) is ItemIndex index && index != ItemIndex.None ? index : throw new ArgumentException("unknown item " + name);
+ItemIndex Item(string name)
+{
+    ItemIndex index = ItemCatalog.FindItemIndex(name);
+    return index != ItemIndex.None ? index : throw new ArgumentException("unknown item " + name);
+}

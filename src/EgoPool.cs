@@ -32,7 +32,7 @@ namespace ArtifactOfEgo
             // Only the Cleansing Pool, found by name as in EgocentrismDump.
             if (purchase.gameObject.name.IndexOf("cleans", StringComparison.OrdinalIgnoreCase) < 0) return;
             ShopTerminalBehavior terminal = purchase.GetComponent<ShopTerminalBehavior>();
-            if (!terminal || !activator) return;
+            if (!terminal) return;
 
             CharacterBody body = activator.GetComponent<CharacterBody>();
             bool shiny = Util.CheckRoll(EgoPlugin.ShinyPearlChance.Value, body ? body.master : null);

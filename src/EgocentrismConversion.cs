@@ -68,7 +68,7 @@ namespace ArtifactOfEgo
             foreach (ItemIndex index in inventory.itemAcquisitionOrder)
             {
                 ItemDef item = ItemCatalog.GetItemDef(index);
-                if (!item || index == into || EgocentrismBlacklist.Blocks(inventory, index)) continue;
+                if (index == into || EgocentrismBlacklist.Blocks(inventory, index)) continue;
                 // Untiered items only when used/broken ones are allowed, and then only the 'Consumed' ones.
                 if (item.tier == ItemTier.NoTier && !(EgoPlugin.AllowUsedBroken.Value && item.name.EndsWith("Consumed", StringComparison.Ordinal))) continue;
                 candidates.Add(item);
