@@ -39,15 +39,15 @@ while ((line = Console.ReadLine()) != null)
                 break;
             case "pool":
                 var pool = new GameObject("ShrineCleanse");
-                pool.AddComponent<PurchaseInteraction>();
+                PurchaseInteraction purchase = pool.AddComponent<PurchaseInteraction>();
                 pool.AddComponent<ShopTerminalBehavior>();
-                pool.GetComponent<PurchaseInteraction>().OnInteractionBegin(Player().GetComponent<Interactor>());
+                purchase.OnInteractionBegin(Player().GetComponent<Interactor>());
                 break;
             case "lang": Language.SetCurrentLanguage(words[1]); break;
             case "desc": Console.WriteLine(Language.currentLanguage.GetLocalizedStringByToken(ItemCatalog.GetItemDef(Item(words[1])).descriptionToken)); break;
             case "inv":
-                foreach (ItemIndex item in Player().inventory.itemAcquisitionOrder)
-                    Console.WriteLine(ItemCatalog.GetItemDef(item).name + " " + Player().inventory.GetItemCountPermanent(ItemCatalog.GetItemDef(item)));
+                foreach (ItemDef item in Player().inventory.itemAcquisitionOrder.ConvertAll(ItemCatalog.GetItemDef))
+                    Console.WriteLine(item.name + " " + Player().inventory.GetItemCountPermanent(item));
                 break;
             default: Console.WriteLine("error: unknown command " + words[0]); break;
         }
