@@ -200,7 +200,7 @@ namespace ArtifactOfEgo
 
                 if (components.Count == 0) return;   // not in the pool's scene yet: look again next second
 
-                UnityEngine.Object[] found2 = components.Cast<UnityEngine.Object>().ToArray();
+                UnityEngine.Object[] found2 = components.GroupBy(c => c.gameObject).Select(g => g.First()).Cast<UnityEngine.Object>().ToArray();
 
                 _poolDumped = true;
 

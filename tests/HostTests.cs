@@ -74,7 +74,7 @@ public class HostTests
             "VoidTier3 / VoidTier3Def  [Void]", "VoidBoss / VoidBossDef  [Void]", "NoTier / none  [Untiered]",
             "DrizzlePlayerHelper", "Boolean TryTransformRandomItem(ItemIndex transformInto)",
             "-- Inventory::TryTransformRandomItem (code)", "call System.Void RoR2.Inventory::GiveItem",
-            "== Cleansing Pool found in the current scene", "-- component RoR2.ShopTerminalBehavior",
+            "== Cleansing Pool found in the current scene (1 of them)", "-- component RoR2.ShopTerminalBehavior",
         })
             Assert.Contains(line, dump);
         Assert.Contains("IRRADIANT Pearl gained (0 -> 1). Luck now: 0", output);
