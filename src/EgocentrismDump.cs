@@ -200,16 +200,16 @@ namespace ArtifactOfEgo
 
                 if (components.Count == 0) return;   // not in the pool's scene yet: look again next second
 
-                UnityEngine.Object[] found2 = components.GroupBy(c => c.gameObject).Select(g => g.First()).Cast<UnityEngine.Object>().ToArray();
+                Component[] pools = components.GroupBy(c => c.gameObject).Select(g => g.First()).ToArray();
 
                 _poolDumped = true;
 
                 var sb = new StringBuilder();
                 sb.AppendLine();
-                sb.AppendLine("== Cleansing Pool found in the current scene (" + found2.Length + " of them)");
+                sb.AppendLine("== Cleansing Pool found in the current scene (" + pools.Length + " of them)");
                 // Only the first match is dumped. The type search runs first, so a
                 // ShrineCleanseBehavior hit wins over a name hit.
-                var first = found2[0] as Component;
+                var first = pools[0];
                 if (first != null)
                 {
                     sb.AppendLine("GameObject: " + first.gameObject.name);
