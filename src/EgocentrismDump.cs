@@ -52,7 +52,7 @@ namespace ArtifactOfEgo
                 sb.AppendLine("== Inventory: methods about temporary items, transforms, giving, removing, counting");
                 // The 'temp' and 'transform' matches ignore case, but the three prefixes are
                 // matched case-sensitively.
-                foreach (var method in typeof(Inventory).GetMethods(AnyMethod).OrderBy(m => m.Name))
+                foreach (var method in typeof(Inventory).GetMethods(AnyMember).OrderBy(m => m.Name))
                 {
                     string name = method.Name;
                     if (name.IndexOf("temp", StringComparison.OrdinalIgnoreCase) < 0
@@ -69,7 +69,7 @@ namespace ArtifactOfEgo
 
                 sb.AppendLine();
                 sb.AppendLine("== Inventory: fields with 'temp' in the name");
-                foreach (var field in typeof(Inventory).GetFields(AnyMethod))
+                foreach (var field in typeof(Inventory).GetFields(AnyMember))
                     if (field.Name.IndexOf("temp", StringComparison.OrdinalIgnoreCase) >= 0)
                         sb.AppendLine("  " + field.FieldType.Name + " " + field.Name);
 
@@ -78,12 +78,12 @@ namespace ArtifactOfEgo
                 {
                     sb.AppendLine();
                     sb.AppendLine("== Inventory nested type " + nested.Name);
-                    foreach (var field in nested.GetFields(AnyMethod))
+                    foreach (var field in nested.GetFields(AnyMember))
                         sb.AppendLine("  " + field.FieldType.Name + " " + field.Name);
                 }
 
                 // The conversion methods themselves, instruction by instruction.
-                foreach (var method in typeof(Inventory).GetMethods(AnyMethod).Where(m => m.Name == "TryTransformRandomItem"))
+                foreach (var method in typeof(Inventory).GetMethods(AnyMember).Where(m => m.Name == "TryTransformRandomItem"))
                 {
                     sb.AppendLine();
                     sb.AppendLine("-- Inventory::" + method.Name + " (code)");
@@ -165,7 +165,7 @@ namespace ArtifactOfEgo
         /// Used for both methods and fields. DeclaredOnly limits every listing to members Inventory
         /// declares itself, which keeps inherited MonoBehaviour members out.
         /// </summary>
-        private static BindingFlags AnyMethod => BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+        private static BindingFlags AnyMember => BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
 
         /// <summary>
         /// Set once a pool is dumped or the probe throws, and never cleared, so the probe does its
